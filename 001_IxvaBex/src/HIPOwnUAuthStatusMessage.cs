@@ -21,11 +21,12 @@ namespace IxvaBex
         public System.Collections.Generic.List<string> authorized_ovls;
 
         /// <summary>
-        /// Always returns null, so callers get null for the authorized list, never an empty one.
+        /// The authorized overlays' ids; an entry that is no number is left out, and no list gives
+        /// an empty one.
         /// </summary>
         public System.Collections.Generic.List<long> AuthorizedOvlsAsIds()
         {
-            return null;
+            return PeerUAuthStatuses.OvlsAsIds(authorized_ovls);
         }
     }
 

@@ -36,7 +36,15 @@ namespace IxvaBex
 
         public List<long> AuthorizedOvlsAsIds()
         {
-            return null;
+            return OvlsAsIds(authorized_ovls);
+        }
+
+        /// <summary>
+        /// The overlays' ids; an entry that is no number is left out, and no list gives an empty one.
+        /// </summary>
+        internal static List<long> OvlsAsIds(List<string> ovls)
+        {
+            return (ovls ?? new List<string>()).Where(o => long.TryParse(o, out _)).Select(long.Parse).ToList();
         }
 
     }

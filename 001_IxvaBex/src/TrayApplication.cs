@@ -8,7 +8,6 @@ using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using System.IO;
 using System.Windows.Forms;
-using MahApps.Metro.IconPacks;
 using IxvaBex;
 using System.Web;
 

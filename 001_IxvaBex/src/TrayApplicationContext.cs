@@ -130,6 +130,7 @@ namespace IxvaBex
         public void MainInitialization()
         {
             _mainContext = this;
+            AppDomain.CurrentDomain.UnhandledException += CatchallExceptionHandler;
             appMutex = new Mutex(false, "HIPappComponentsMutex");
 
             LoadResourceAssembly();

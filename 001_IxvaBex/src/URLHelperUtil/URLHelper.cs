@@ -175,6 +175,39 @@ namespace URLHelperUtil
             return null;
         }
 
+        /// <summary>
+        /// True when the text is a host name or address with an optional port, or, when
+        /// allowScheme is set, a URL with a scheme, an optional port and no path beyond "/". The host
+        /// is left in urlOrHostname and a port given in port, which otherwise keeps its value.
+        /// </summary>
+        public static bool getHostFromString(ref string urlOrHostname, bool allowScheme, ref int port)
+        {
+            string text = urlOrHostname ?? "";
+            int indexSchemeSeparator = text.IndexOf("://");
+            if (indexSchemeSeparator != -1)
+            {
+                if (!allowScheme || !Uri.CheckSchemeName(text.Substring(0, indexSchemeSeparator)))
+                    return false;
+                text = text.Substring(indexSchemeSeparator + 3);
+                if (text.EndsWith("/"))
+                    text = text.Substring(0, text.Length - 1);
+            }
+            string host = text;
+            int newPort = port;
+            int indexColon = text.LastIndexOf(':');
+            if (indexColon != -1 && indexColon > text.LastIndexOf(']'))
+            {
+                host = text.Substring(0, indexColon);
+                if (!int.TryParse(text.Substring(indexColon + 1), out newPort) || newPort < 1 || newPort > 65535)
+                    return false;
+            }
+            if (Uri.CheckHostName(host.Trim('[', ']')) == UriHostNameType.Unknown)
+                return false;
+            urlOrHostname = host;
+            port = newPort;
+            return true;
+        }
+
         public static MapServerInfo[] LinesToMapServerInfos(string[] lines)
         {
             List<MapServerInfo> mapServerInfos = new List<MapServerInfo>();

@@ -19,7 +19,7 @@ using DirectoryInfo = System.IO.DirectoryInfo;
 using System.Threading.Tasks;
 using System.Threading;
 
-namespace Utility
+namespace IxvaBex.Utility
 {
     public class Utility
     {

@@ -1,0 +1,9 @@
+namespace IxvaBex
+{
+    public enum DesiredServiceState
+    {
+        Any,
+        Run,
+        Stop
+    }
+}

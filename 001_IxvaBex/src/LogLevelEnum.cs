@@ -1,0 +1,9 @@
+namespace IxvaBex
+{
+    public enum LogLevelEnum
+    {
+        debug,
+        info,
+        error
+    }
+}
