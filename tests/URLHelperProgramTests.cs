@@ -6,13 +6,9 @@ using Xunit;
 namespace IxvaBex.Tests
 {
     /// <summary>The setup tool's jobs, run through URLHelper.exe's own entry point.</summary>
-    public class URLHelperProgramTests : IDisposable
+    public class URLHelperProgramTests : TempFolder
     {
-        readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
-
-        public void Dispose() => Directory.Delete(dir, true);
-
-        static int Run(params string[] args)
+        internal static int Run(params string[] args)
         {
             var entry = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "URLHelper.exe")).EntryPoint;
             try
@@ -24,8 +20,6 @@ namespace IxvaBex.Tests
                 throw e.InnerException;
             }
         }
-
-        string FilePath(string name) => Path.Combine(dir, name);
 
         [Fact]
         public void SaveMapWritesTheAddressWithItsPort()

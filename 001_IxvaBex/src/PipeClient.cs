@@ -55,7 +55,8 @@ namespace IxvaBex
         NamedPipeClientStream pipe;
         StreamWriter writer;
 
-        public RunningServiceInfo runningServiceInfo { get; } = new RunningServiceInfo();
+        readonly Lazy<RunningServiceInfo> info = new Lazy<RunningServiceInfo>(() => new RunningServiceInfo());
+        public RunningServiceInfo runningServiceInfo => info.Value;
 
         public PipeClient(string pipeName)
         {
@@ -84,7 +85,9 @@ namespace IxvaBex
                 }
                 pipe = stream;
                 writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };
-                runningServiceInfo.OnConnecting();
+                // One not made yet has no requests or errors to forget.
+                if (info.IsValueCreated)
+                    runningServiceInfo.OnConnecting();
                 var reader = new StreamReader(stream, Encoding.UTF8);
                 new Thread(() => ReadLines(reader, Dispatch)) { IsBackground = true, Name = "PipeReader" }.Start();
             }
