@@ -39,7 +39,7 @@ namespace IxvaBex
         public const string PIPE_CMD_PEER_FEED_UNSUBSCRIBE = "PeerFeedUnsubscribe";
         public const string PIPE_CMD_REPLY = "Reply";
 
-        const int ConnectTimeoutMs = 500;
+        const int ConnectTimeoutMs = 200;
 
         static readonly Dictionary<string, Type> incomingTypes = new Dictionary<string, Type>
         {
@@ -89,7 +89,8 @@ namespace IxvaBex
                 if (info.IsValueCreated)
                     runningServiceInfo.OnConnecting();
                 var reader = new StreamReader(stream, Encoding.UTF8);
-                new Thread(() => ReadLines(reader, Dispatch)) { IsBackground = true, Name = "PipeReader" }.Start();
+                // A stream the service has ended is disposed, so CheckStatus sees the pipe lost.
+                new Thread(() => { ReadLines(reader, Dispatch); stream.Dispose(); }) { IsBackground = true, Name = "PipeReader" }.Start();
             }
         }
 
@@ -188,7 +189,7 @@ namespace IxvaBex
             if (type == "reply_confirmation")
                 return (json["kind"].ToObject<HIPServiceRequestKind>(), json.ToObject<HIPErrorMessage>(), (int?)json["session_timeout"] ?? 0);
             if (type == null || !incomingTypes.TryGetValue(type, out Type target))
-                throw new InvalidDataException($"{HIPError.UnexpectedStatus}: unknown message type '{type}'");
+                throw new InvalidDataException($"unknown message type '{type}'");
             return json.ToObject(target);
         }
 

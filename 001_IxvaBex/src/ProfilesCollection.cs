@@ -6,9 +6,9 @@ using System.Reflection;
 namespace IxvaBex
 {
     /// <summary>
-    /// The profiles, each a folder under the install folder's "profiles". "factory" is the template
-    /// a new profile starts from; the file "current" there names the profile the service runs,
-    /// which it reads at its start.
+    /// The profiles, each a folder under the install folder's "profiles", which the installer
+    /// makes. "factory" is the template a new profile starts from; the file "current" there names
+    /// the profile the service runs, which it reads at its start.
     /// </summary>
     [Obfuscation(Exclude = true, ApplyToMembers = true)]
     public class ProfilesCollection : Notifier
@@ -23,10 +23,10 @@ namespace IxvaBex
         ProfilesCollection(string installDir)
         {
             profilesDir = Path.Combine(installDir, "profiles");
-            Directory.CreateDirectory(Path.Combine(profilesDir, FactoryName));
-            foreach (string folder in Directory.GetDirectories(profilesDir).OrderBy(f => f))
-                Items.Add(new Profile(folder));
-            FactorySettingsProfile = Items.First(p => p.Name == FactoryName);
+            if (Directory.Exists(profilesDir))
+                foreach (string folder in Directory.GetDirectories(profilesDir).OrderBy(f => f))
+                    Items.Add(new Profile(folder));
+            FactorySettingsProfile = Items.FirstOrDefault(p => p.Name == FactoryName) ?? new Profile(Path.Combine(profilesDir, FactoryName));
             string currentPath = Path.Combine(profilesDir, CurrentFile);
             string current = File.Exists(currentPath) ? File.ReadAllText(currentPath).Trim() : null;
             CurrentProfile = Items.FirstOrDefault(p => p.Name == current) ?? FactorySettingsProfile;
@@ -63,7 +63,7 @@ namespace IxvaBex
             {
             }
             Directory.CreateDirectory(folder);
-            foreach (string file in Directory.GetFiles(template.Folder))
+            foreach (string file in Directory.Exists(template.Folder) ? Directory.GetFiles(template.Folder) : new string[0])
                 File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
             var profile = new Profile(folder);
             Items.Add(profile);

@@ -150,6 +150,7 @@ namespace IxvaBex
             TrayGlobalGUI.Init();
             _isAdmin = _IsAdministrator();
             ThisDeviceDataContext.Init();
+            pipeClient = new PipeClient("TNWUIPipe");
             InitializeContext();
 
             // if this is not an uri case, then just do standard login
@@ -190,8 +191,6 @@ namespace IxvaBex
                 userMutex = new Mutex(true, userUniqueMutexName, out eventRaised);
             }
             
-
-            pipeClient = new PipeClient("TNWUIPipe");
 
             // Runs in the background so the tray appears without waiting for the service. If
             // starting needs elevation, the desired state is relaxed to Any, which replaces the
