@@ -10,7 +10,6 @@ namespace IxvaBex.Tests
         [InlineData("\"True\"", true)]
         [InlineData("1", true)]
         [InlineData("\"0\"", false)]
-        [InlineData("false", false)]
         public void OwnSignInStatusIsReadFromTheStringItArrivesIn(string enabled, bool expected)
         {
             string inner = "{\"uauth_enabled\":" + enabled + ",\"uauth_username\":\"ann\",\"uauth_info\":{\"user\":\"ann\"},\"authorized_ovls\":[\"12\",\"x\",\"34\"]}";

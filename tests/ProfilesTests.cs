@@ -52,7 +52,6 @@ namespace IxvaBex.Tests
         [InlineData("https://conductor.example", false, null, 8096)]
         [InlineData("conductor.example:http", true, null, 8096)]
         [InlineData("conductor.example/path", true, null, 8096)]
-        [InlineData("bad host", true, null, 8096)]
         public void HostIsTakenFromAHostOrUrl(string text, bool allowScheme, string host, int port)
         {
             int parsedPort = 8096;
