@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reflection;
@@ -42,7 +43,7 @@ namespace IxvaBex
             OnPropertyChanged("IPs");
         }
 
-        internal System.Collections.Generic.IEnumerable<HostAddress> OwnIPs()
+        internal IEnumerable<HostAddress> OwnIPs()
         {
             return new[] { Details.ul_ip, Details.lsi }.Where(ip => !string.IsNullOrEmpty(ip)).Select(ip => new HostAddress(ip));
         }

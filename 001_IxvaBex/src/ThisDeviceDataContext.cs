@@ -9,7 +9,7 @@ namespace IxvaBex
 {
     /// <summary>
     /// This device as the service reports it, its sign-in state, and the network view: the
-    /// policies (one a overlay) with the peers and devices they reach, and all peers and devices.
+    /// policies (one for each overlay) with the peers and devices they reach, and all peers and devices.
     /// </summary>
     [Obfuscation(Exclude = true, ApplyToMembers = true)]
     public class ThisDeviceDataContext : Notifier
@@ -22,7 +22,6 @@ namespace IxvaBex
         }
 
         Dictionary<long, PeerDataContext> peers = new Dictionary<long, PeerDataContext>();
-        List<DeviceDataContext> devices = new List<DeviceDataContext>();
 
         public string DeviceId { get; set; } = "";
         public string IP { get; set; }
@@ -159,8 +158,7 @@ namespace IxvaBex
         {
             foreach (var device in deviceContexts)
                 device.ManagingHIPService = peers.Values.FirstOrDefault(p => p.AirwallName == device.AirwallName);
-            devices = deviceContexts;
-            Sync(Devices, devices);
+            Sync(Devices, deviceContexts);
         }
 
         /// <summary>
@@ -170,7 +168,7 @@ namespace IxvaBex
         /// </summary>
         internal void SetOverlayContexts(List<NSOverlay> overlays, List<NSPolicy> policies)
         {
-            foreach (var device in devices)
+            foreach (var device in Devices)
                 device.Policies.Clear();
             var current = new List<PolicyDataContext>();
             foreach (var overlay in overlays)
@@ -195,7 +193,7 @@ namespace IxvaBex
                     .ToList();
                 policy.SetPeersDataContext(reached);
                 policy.Devices.Clear();
-                foreach (var device in devices.Where(d => reached.Contains(d.ManagingHIPService)))
+                foreach (var device in Devices.Where(d => reached.Contains(d.ManagingHIPService)))
                 {
                     policy.Devices.Add(device);
                     device.Policies.Add(policy);
