@@ -1,6 +1,6 @@
 using System;
-using System.IO;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
@@ -40,13 +40,19 @@ namespace PennedObjectLib
         /// <summary>
         /// Asks for a user name and password; true with both when the user confirms. The prompt
         /// names the conductor that asks for them, the subject of the profile's certificate
-        /// (scmp.pem), when there is one.
+        /// (scmp.pem), when it can be read.
         /// </summary>
         public static bool PromptForCredentials(string pemPath, ref string username, ref string password)
         {
             string asker = "the conductor";
-            if (File.Exists(pemPath))
+            try
+            {
                 asker = new X509Certificate2(pemPath).GetNameInfo(X509NameType.SimpleName, false);
+            }
+            catch (CryptographicException)
+            {
+                // No certificate in the profile: the prompt names no conductor.
+            }
             var info = new CREDUI_INFO { pszCaptionText = "Sign in", pszMessageText = "Sign in to " + asker };
             info.cbSize = Marshal.SizeOf(info);
             uint authPackage = 0;
