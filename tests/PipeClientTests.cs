@@ -3,6 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -30,6 +33,28 @@ namespace IxvaBex.Tests
                 client.Close();
                 Assert.False(client.isConnected());
             }
+        }
+
+        [Fact]
+        public void AServiceThatEndsThePipePutsTheStatusBackToWaiting()
+        {
+            string name = "ixvabex-test-" + Guid.NewGuid().ToString("N");
+            var client = new PipeClient(name);
+            // RunningServiceInfo's constructor needs WPF, so the test hands in one made without it.
+            var info = (RunningServiceInfo)FormatterServices.GetUninitializedObject(typeof(RunningServiceInfo));
+            typeof(PipeClient).GetField("info", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(client, new Lazy<RunningServiceInfo>(() => info));
+            info.SetStatus(HIPStatus.CanCommunicate);
+            using (var server = new NamedPipeServerStream(name, PipeDirection.InOut))
+            {
+                Task waiting = server.WaitForConnectionAsync();
+                client.Connect();
+                waiting.Wait();
+                Assert.Same(info, client.runningServiceInfo);
+            }
+            for (int i = 0; i < 100 && info.Status != HIPStatus.WaitingForService; i++)
+                Thread.Sleep(20);
+            Assert.Equal(HIPStatus.WaitingForService, info.Status);
+            Assert.False(client.isConnected());
         }
 
         [Fact]

@@ -49,6 +49,29 @@ namespace IxvaBex.Tests
         }
 
         [Fact]
+        public void ANewPeerIsFoundByItsOwnAddressBeforeItsListIsFilled()
+        {
+            ThisDeviceDataContext.Init();
+            PeerDataContext far = Contexts(JsonConvert.DeserializeObject<PeerData>(Details))[2];
+            Assert.True(new CollectionFilter { FilterString = "198.51" }.CustomFilter(far));
+            Assert.False(new CollectionFilter { FilterString = "192.0.2.2" }.CustomFilter(far));
+        }
+
+        [Fact]
+        public void TheStatusFieldsTellBindingsOfEachChange()
+        {
+            ThisDeviceDataContext.Init();
+            var device = ThisDeviceDataContext.instance;
+            var changed = new List<string>();
+            device.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            device.SetFWMode(true);
+            device.SetFWMode(true);
+            device.CanChangeFirewallMode = true;
+            device.UnderIP = "192.0.2.9";
+            Assert.Equal(new[] { "FirewallMode", "CanChangeFirewallMode", "UnderIP" }, changed);
+        }
+
+        [Fact]
         public void DetailsWithoutTheLocalPeerAreRefused()
         {
             ThisDeviceDataContext.Init();

@@ -20,6 +20,7 @@ namespace IxvaBex
                     return;
                 isOnline = value;
                 OnPropertyChanged("IsOnline");
+                TrayGlobalGUI.instance.CheckNeedUpdateIconTooltip();
             }
         }
 

@@ -26,6 +26,8 @@ namespace IxvaBex
 
         void Save_Click(object sender, RoutedEventArgs e)
         {
+            // Enter leaves the focus in the field, so its text is taken here.
+            hosts.GetBindingExpression(TextBox.TextProperty).UpdateSource();
             Profile profile = ProfilesCollection.instance.SelectedProfile;
             if (profile == null || Validation.GetHasError(hosts))
                 return;

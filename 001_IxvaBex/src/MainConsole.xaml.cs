@@ -58,6 +58,11 @@ namespace IxvaBex
                 TrayGlobalGUI.instance.networkTabSelection = (TrayGlobalGUI.NetworkTabSelection)tabs.SelectedIndex;
         }
 
+        void Ping_Click(object sender, RoutedEventArgs e)
+        {
+            ((HIPHost)((FrameworkElement)sender).DataContext).CmdPing_Click(sender, e);
+        }
+
         void Logout_Click(object sender, RoutedEventArgs e)
         {
             TrayApplicationContext.MainContext.TryToElevateAndPerformCommand("UAuthLogoutMenuItem");

@@ -11,15 +11,9 @@ namespace IxvaBex
     {
         public event PropertyChangedEventHandler PropertyChanged;
 
-        /// <summary>
-        /// With updateTooltip set, a network or peer has been added or removed, so the tray's
-        /// tooltip, which counts the devices, is checked too.
-        /// </summary>
-        public void OnPropertyChanged([CallerMemberName] string propertyName = null, bool updateTooltip = false)
+        public void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-            if (updateTooltip)
-                TrayGlobalGUI.instance.CheckNeedUpdateIconTooltip();
         }
     }
 }

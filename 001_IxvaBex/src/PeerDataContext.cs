@@ -62,7 +62,7 @@ namespace IxvaBex
         internal override bool SatisfiesFilter(string filterString)
         {
             return AirwallName.Contains(filterString, StringComparison.CurrentCultureIgnoreCase)
-                || IPs.Any(ip => ip.Address.Contains(filterString, StringComparison.OrdinalIgnoreCase));
+                || OwnIPs().Any(ip => ip.Address.Contains(filterString, StringComparison.OrdinalIgnoreCase));
         }
 
         public override bool Equals(object obj)

@@ -72,7 +72,7 @@ namespace IxvaBex
             {
                 if (isConnected())
                     return;
-                var stream = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut);
+                var stream = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
                 try
                 {
                     stream.Connect(ConnectTimeoutMs);
@@ -89,8 +89,7 @@ namespace IxvaBex
                 if (info.IsValueCreated)
                     runningServiceInfo.OnConnecting();
                 var reader = new StreamReader(stream, Encoding.UTF8);
-                // A stream the service has ended is disposed, so CheckStatus sees the pipe lost.
-                new Thread(() => { ReadLines(reader, Dispatch); stream.Dispose(); }) { IsBackground = true, Name = "PipeReader" }.Start();
+                new Thread(() => { ReadLines(reader, Dispatch); Lost(stream); }) { IsBackground = true, Name = "PipeReader" }.Start();
             }
         }
 
@@ -105,6 +104,25 @@ namespace IxvaBex
                 pipe = null;
                 writer = null;
             }
+        }
+
+        /// <summary>
+        /// The reader has ended: a pipe the service has ended is dropped and the status goes back
+        /// to waiting for the service. One closed by Close, or already replaced, is left alone.
+        /// </summary>
+        void Lost(NamedPipeClientStream stream)
+        {
+            lock (sync)
+            {
+                stream.Dispose();
+                if (pipe != stream)
+                    return;
+                pipe = null;
+                writer = null;
+            }
+            // RunningServiceInfo is made on the UI thread; one not made yet has no status to reset.
+            if (info.IsValueCreated)
+                runningServiceInfo.SetStatus(HIPStatus.WaitingForService);
         }
 
         public bool isConnected()

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.ServiceProcess;
 
 namespace IxvaBex
@@ -23,13 +24,15 @@ namespace IxvaBex
 
         Dictionary<long, PeerDataContext> peers = new Dictionary<long, PeerDataContext>();
 
-        public string DeviceId { get; set; } = "";
-        public string IP { get; set; }
-        public string Netmask { get; set; }
-        public string UnderIP { get; set; }
-        public string UnderIface { get; set; }
-        public bool FirewallMode { get; private set; }
-        public bool CanChangeFirewallMode { get; set; }
+        string deviceId = "", ip, netmask, underIP, underIface;
+        bool firewallMode, canChangeFirewallMode;
+        public string DeviceId { get => deviceId; set => Set(ref deviceId, value); }
+        public string IP { get => ip; set => Set(ref ip, value); }
+        public string Netmask { get => netmask; set => Set(ref netmask, value); }
+        public string UnderIP { get => underIP; set => Set(ref underIP, value); }
+        public string UnderIface { get => underIface; set => Set(ref underIface, value); }
+        public bool FirewallMode { get => firewallMode; private set => Set(ref firewallMode, value); }
+        public bool CanChangeFirewallMode { get => canChangeFirewallMode; set => Set(ref canChangeFirewallMode, value); }
         public ServiceControllerStatus ServiceStatus { get; private set; } = ServiceControllerStatus.Stopped;
 
         public UAuthInfo uauth_info { get; set; }
@@ -42,7 +45,6 @@ namespace IxvaBex
         /// The local peer, found among the service's peers by its id.
         /// </summary>
         public PeerDataContext LocalPeer { get; private set; }
-        public NSPeerDetails Details => LocalPeer?.Details;
 
         public ObservableCollection<PolicyDataContext> Policies { get; } = new ObservableCollection<PolicyDataContext>();
         public HashSet<PolicyDataContext> SelectedPolicies { get; } = new HashSet<PolicyDataContext>();
@@ -221,6 +223,17 @@ namespace IxvaBex
         {
             var own = new[] { IP, UnderIP }.Where(ip => !string.IsNullOrEmpty(ip)).Select(ip => new HostAddress(ip));
             Sync(IPs, own.Concat(LocalPeer?.IPs ?? Enumerable.Empty<HostAddress>()).Distinct());
+        }
+
+        /// <summary>
+        /// A status message sets these on each pass; bindings hear only of a change.
+        /// </summary>
+        void Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
+        {
+            if (EqualityComparer<T>.Default.Equals(field, value))
+                return;
+            field = value;
+            OnPropertyChanged(propertyName);
         }
 
         /// <summary>

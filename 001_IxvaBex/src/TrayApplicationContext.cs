@@ -571,7 +571,7 @@ namespace IxvaBex
             executablePath = executableDir + asSvc;
             installDir = executableDir;
 
-            Utility.Utility.SetAirShellPath(null);
+            Utility.Utility.SetAirShellPath(executableDir);
 
             // Only installDir is redirected under a debugger. executableDir and executablePath
             // keep the located values.

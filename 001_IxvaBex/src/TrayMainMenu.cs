@@ -39,6 +39,7 @@ namespace PennedObjectLib
             menuStrip.Items.Add(new ToolStripSeparator());
             Add("ReadMeMenuItem", "Read me", context.ReadMeMenuItem_click);
             Add("ExitMenuItem", "Exit", (s, e) => context.AskAndExitTray());
+            AppStatusChanged(HIPStatus.None);
         }
 
         ToolStripItem Add(string name, string text, EventHandler onClick)
