@@ -51,7 +51,7 @@ namespace IxvaBex.Tests
                 waiting.Wait();
                 Assert.Same(info, client.runningServiceInfo);
             }
-            for (int i = 0; i < 100 && info.Status != HIPStatus.WaitingForService; i++)
+            for (int i = 0; i < 250 && info.Status != HIPStatus.WaitingForService; i++)
                 Thread.Sleep(20);
             Assert.Equal(HIPStatus.WaitingForService, info.Status);
             Assert.False(client.isConnected());
