@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Threading;
@@ -94,6 +95,24 @@ namespace IxvaBex.Tests
             var (kind, message, timeout) = Assert.IsType<ValueTuple<HIPServiceRequestKind, HIPErrorMessage, int>>(messages[5]);
             Assert.Equal((HIPServiceRequestKind.provisioning, GUIErrorCode.ProvisioningErrorNoConfig, "no config", 30),
                 (kind, message.error_code, message.error_message, timeout));
+        }
+
+        [Fact]
+        public void AllowedProvidersKeepTheServicesOrder()
+        {
+            var info = (RunningServiceInfo)FormatterServices.GetUninitializedObject(typeof(RunningServiceInfo));
+            info.ResetProfile();
+            // App.xaml's provider list, which needs WPF to load.
+            typeof(RunningServiceInfo).GetField("m_buildInKnownAuthProvider", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(info,
+                new List<UAuthProvider> { new UAuthProvider { Type = KnownAuthProviderType.userpass }, new UAuthProvider { Type = KnownAuthProviderType.openid_connect } });
+            var request = Assert.IsType<ServiceRequestItem>(Assert.Single(
+                ReadAll("{'type':'request','kind':'provisioning','additionalData':{'providers':'[\"openid_connect\",\"userpass\"]'}}")));
+            // The providers are stored first; the sign-in step then run at once needs WPF, which Mono lacks.
+            UAuthProvider.lastApplyTime = DateTime.MinValue;
+            Record.Exception(() => info.AddCurrentServiceRequestIfNeeded(request));
+            var providers = info.AllowedProviders;
+            Assert.Equal(new[] { "openid_connect", "userpass" }, providers.Select(p => p.ToString()));
+            Assert.True(providers[0].IsDefault);
         }
 
         [Fact]

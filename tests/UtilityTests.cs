@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using static IxvaBex.Utility.Utility;
 
@@ -16,6 +20,34 @@ namespace IxvaBex.Tests
             Assert.Equal(new[] { "one", "two" }, pipes.GetOutputLines());
             Assert.Throws<Exception>(() => RunProgram("/bin/sh", "-c \"exit 4\"", dir));
             Assert.Equal(0, RunProgram("/bin/sh", "-c true", dir));
+
+            // More than a pipe holds, on stderr before stdout ends.
+            var big = new Pipes("big");
+            Assert.True(Task.Run(() => RunProgram("/bin/sh", "-c \"head -c 200000 /dev/zero >&2; echo done\"", dir, null, true, big)).Wait(10000));
+            Assert.Equal(new[] { "done" }, big.GetOutputLines());
+        }
+
+        [Fact]
+        public void ABuildEnvironmentSetsVariablesTheParentAlreadyHas()
+        {
+            var env = new Dictionary<string, string> { { "PATH", Environment.GetEnvironmentVariable("PATH") }, { "X", "1" } };
+            Assert.Equal(0, RunProgram("/bin/sh", "-c \"test $X = 1\"", dir, env));
+            var program = new RunKillableProgram("/bin/sh", "-c \"test $X = 1\"", dir, env, false);
+            Assert.True(program.process.WaitForExit(5000));
+            Assert.Equal(0, program.process.ExitCode);
+        }
+
+        [Fact]
+        public void KillGivesTheOutputOfAProgramThatEndsInItsGraceSecond()
+        {
+            // More than a pipe holds, then it waits, and ends 0.3 s after it is asked to close.
+            var program = new RunKillableProgram("/bin/sh",
+                "-c \"trap 'sleep 0.3; exit' TERM; yes | head -c 100000; echo done; touch ready; sleep 9 >/dev/null & wait\"", dir);
+            for (int i = 0; i < 250 && !File.Exists(FilePath("ready")); i++)
+                Thread.Sleep(20);
+            program.Kill(out bool wasStillRunning, out string[] output);
+            Assert.True(wasStillRunning);
+            Assert.Equal("done", output.Last());
         }
 
         [Fact]

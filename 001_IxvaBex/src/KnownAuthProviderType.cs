@@ -1,8 +1,8 @@
 namespace IxvaBex
 {
     /// <summary>
-    /// Sign-in providers; the names are the keys of a request's additionalData, and the order is
-    /// the order the chooser lists them in.
+    /// Sign-in providers; the names are the keys of a request's additionalData. The chooser lists
+    /// them in the order the service sends them.
     /// </summary>
     public enum KnownAuthProviderType
     {

@@ -215,8 +215,12 @@ namespace IxvaBex
             });
 
             m_peers.Remove(p.Id);
-            m_hitPeers.Remove(p.Id);
-            m_hitAssocData.Remove(p.Id);
+            // The hit maps are keyed by the peer's hit, not its id.
+            if (p.Details.hit != null)
+            {
+                m_hitPeers.Remove(p.Details.hit);
+                m_hitAssocData.Remove(p.Details.hit);
+            }
         }
     }
 }

@@ -146,7 +146,7 @@ namespace IxvaBex
         {
             TrayGlobalGUI.instance.dispatcher.Invoke(() =>
             {
-                var currentPolicies = m_policies.Where(p => p.Peers.Contains(pdc)).ToDictionary(p => p.Id, p => p);
+                var currentPolicies = m_policies.Where(p => p.Peers.Contains(pdc)).ToDictionary(p => p.Id, p => p, System.StringComparer.CurrentCultureIgnoreCase);
                 foreach (PeerULPolicy polData in ulPolicies)
                 {
                     string polName = polData.name.ToString();
@@ -154,8 +154,7 @@ namespace IxvaBex
                     if (polId.Equals("0"))
                         continue;
                     LinkPolicyWithPeer(polName, polId, pdc);
-                    // Removes by the raw id, and the key match is case-sensitive, while networks
-                    // are found ignoring case; ids that differ only in case will unlink the peer.
+                    // Keys match ignoring case, as networks are found.
                     currentPolicies.Remove(polData.id);
                 }
                 foreach (KeyValuePair<string, PolicyDataContext> kvp in currentPolicies)

@@ -10,8 +10,8 @@ namespace IxvaBex {
     [Obfuscation(Exclude = true, ApplyToMembers = true)]
     public class PolicyDataContext : HIPHost {
         /// <summary>
-        /// Shared across all policies and compared through the Equals override, so a rebuilt policy
-        /// with the same m2CacheId keeps its expanded state.
+        /// Shared across all policies and compared through the Equals override, so one entry stands
+        /// for every instance with the same m2CacheId.
         /// </summary>
         public static readonly List<PolicyDataContext> expandedPolicies = new List<PolicyDataContext>();
         public void SetPeersDataContext(List<PeerDataContext> peerDataContexts) {
@@ -63,10 +63,12 @@ namespace IxvaBex {
             get => expandedPolicies.Contains(this);
             set
             {
-                // Setting true twice adds a duplicate, and a single false then removes only one
-                // copy, so the policy still reads as expanded.
+                // Held once at most, so a single false collapses it.
                 if (value)
-                    expandedPolicies.Add(this);
+                {
+                    if (!expandedPolicies.Contains(this))
+                        expandedPolicies.Add(this);
+                }
                 else
                     expandedPolicies.Remove(this);
             }
@@ -138,8 +140,8 @@ namespace IxvaBex {
             m_devicesViewSource.Filter = CollectionFilter.instance.CustomFilter;
             m_devicesViewSource.SortDescriptions.Add(new SortDescription("DisplayName", ListSortDirection.Ascending));
 
-            // Every new policy starts out expanded.
-            expandedPolicies.Add(this);
+            // Every new policy starts out expanded, without a second entry for one rebuilt.
+            IsExpanded = true;
         }
 
         internal void RemovePeer(PeerDataContext pdc)

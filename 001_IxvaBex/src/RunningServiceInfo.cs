@@ -42,11 +42,11 @@ namespace IxvaBex
         {
             // Both collections are replaced, not cleared, so threads locking the old instances do
             // not block on the new ones.
-            m_allowedProviders = new SortedSet<KnownAuthProviderType>();
+            m_allowedProviders = new List<KnownAuthProviderType>();
             m_requests = new ObservableDictionary<HIPServiceRequestKind, ServiceRequestItem>();            
         }
 
-        protected SortedSet<KnownAuthProviderType> m_allowedProviders = new SortedSet<KnownAuthProviderType>();
+        protected List<KnownAuthProviderType> m_allowedProviders = new List<KnownAuthProviderType>();
         private readonly List<UAuthProvider> m_buildInKnownAuthProvider = new List<UAuthProvider>();        
         protected Dictionary<HIPServiceRequestKind, object> m_errors = new Dictionary<HIPServiceRequestKind, object>();
         protected ObservableDictionary<HIPServiceRequestKind, ServiceRequestItem> m_requests = new ObservableDictionary<HIPServiceRequestKind, ServiceRequestItem>();
@@ -123,19 +123,20 @@ namespace IxvaBex
                     string allowedProvList = String.Join(",", m_allowedProviders);
                     string knwonProvList = String.Join(",", res);
 
-                    // The sort uses the allowed set's own comparer, so the result follows the
-                    // set's ordering, not the resource order. Providers the server allows but the
-                    // resource lacks are dropped.
+                    // The result follows the allowed list's order, the server's, not the resource
+                    // order. Providers the server allows but the resource lacks are dropped.
                     res = res.Where(item => m_allowedProviders.Contains(item.Type))
-                            .OrderBy(item => item.Type, m_allowedProviders.Comparer);
+                            .OrderBy(item => m_allowedProviders.IndexOf(item.Type));
 
                     var rc = new ObservableCollection<UAuthProvider>(res);
 
                     // Mark as default the first in the list: known and allowed by the server and sent in the correct order given by it
+                    foreach (var provider in m_buildInKnownAuthProvider)
+                        provider.IsDefault = false;
                     if(rc.Count() > 0)
                     {
                        // Only the first provider in the sorted result is flagged default; the
-                       // others are left as they are.
+                       // others were cleared above.
                        rc.First().IsDefault = true;
                     }
 
@@ -172,14 +173,15 @@ namespace IxvaBex
                 }
             }
 
-            SortedSet<KnownAuthProviderType> newAllowedProviders = null;
+            // Stays empty when the providers entry cannot be read.
+            List<KnownAuthProviderType> newAllowedProviders = new List<KnownAuthProviderType>();
             Utils.NoTryInDebugger(() =>
             {
                 // The "providers" entry must hold a JSON array of provider types. Any other entry
                 // whose key matches an allowed type name and is not empty is stored, trimmed, as
                 // that provider's info.
                 var pp = JsonConvert.DeserializeObject<List<KnownAuthProviderType>>(request.additionalData["providers"]);
-                newAllowedProviders = new SortedSet<KnownAuthProviderType>(pp);
+                newAllowedProviders = pp.Distinct().ToList();
                 foreach (var providerType in newAllowedProviders)
                 {
                     var key = providerType.ToString();
@@ -381,7 +383,10 @@ namespace IxvaBex
             }
 
             // Every final reply removes the request, and this clears its stored error before the
-            // checks below.
+            // checks below, so the error is read first.
+            object lastError;
+            lock (m_errors)
+                m_errors.TryGetValue(rq, out lastError);
             RemoveCurrentServiceRequest(rq);            
 
             if (msg.error_code == GUIErrorCode.OperationSuccess)
@@ -412,10 +417,9 @@ namespace IxvaBex
                 {
                     lock (m_errors)
                     {
-                        object lastError;
                         // A provisioning error is reported again only when its message differs
                         // from the one remembered in the last BALOON_IGNORE_TIME seconds.
-                        if (!m_errors.TryGetValue(HIPServiceRequestKind.provisioning, out lastError) || (string)lastError != msg.error_message)
+                        if ((string)lastError != msg.error_message)
                         {
                             TrayGlobalGUI.instance.dispatcher.InvokeAsync(() =>
                             {
@@ -429,14 +433,14 @@ namespace IxvaBex
                             }
 
                             m_errors[rq] = msg.error_message;
-                            baloonRemovalToken = new CancellationTokenSource();
-                            // ContinueWith also runs when the delay is cancelled, so a replaced
-                            // timer still removes the entry for this kind.
+                            var removal = baloonRemovalToken = new CancellationTokenSource();
+                            // A replaced or cancelled removal leaves the entry alone, so a newer
+                            // error is kept for its own full time.
                             baloonRemovalTask = Task.Delay(TimeSpan.FromSeconds(RunningServiceInfo.BALOON_IGNORE_TIME), baloonRemovalToken.Token).ContinueWith(t =>
                             {
                                 lock (m_errors)
                                 {
-                                    if (m_errors.ContainsKey(rq))
+                                    if (!removal.IsCancellationRequested && m_errors.ContainsKey(rq))
                                     {
                                         m_errors.Remove(rq);
                                     }
@@ -444,7 +448,11 @@ namespace IxvaBex
                             });
                         }
                         else
+                        {
+                            // Kept until its removal is due.
+                            m_errors[rq] = lastError;
                             TORVOTIADebug.WriteLine(LogLevelEnum.debug, "Skipped ShowBalloonTip");
+                        }
                     }
                 }
             }

@@ -12,7 +12,7 @@ namespace IxvaBex
 
         protected override void SetItem(int index, T item)
         {
-            if (this.IndexOf(item) != index)
+            if (!Contains(item))
                 base.SetItem(index, item);
         }
     }

@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using IxvaBex.Utility;
+using PennedObjectLib;
 
 namespace IxvaBex 
 {
@@ -360,7 +361,8 @@ namespace IxvaBex
 
         /// <summary>
         /// Both files must carry an Authenticode signature; an unsigned file throws and gives
-        /// false. Only the issuer names are compared, not the signer or the chain.
+        /// false. The binary's signature and chain must be trusted by Windows, and its signer must
+        /// have the tray's subject and issuer.
         /// </summary>
         protected bool CheckBinaryeSignature(string bin_str)
         {
@@ -369,7 +371,8 @@ namespace IxvaBex
                 string tray_str = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
                 X509Certificate xbin_str = X509Certificate.CreateFromSignedFile(bin_str);
                 X509Certificate xtray_str = X509Certificate.CreateFromSignedFile(tray_str);
-                return xbin_str.Issuer == xtray_str.Issuer;
+                return WinAPIInterface.IsSignatureTrusted(bin_str)
+                    && xbin_str.Subject == xtray_str.Subject && xbin_str.Issuer == xtray_str.Issuer;
             }
             catch (Exception e)
             {
@@ -437,8 +440,8 @@ namespace IxvaBex
                 try
                 {
                     TORVOTIADebug.Info("Waiting of service to be running");
-                    // There is no timeout here, so this blocks until the service reports Running.
-                    controller.WaitForStatus(ServiceControllerStatus.Running);
+                    // A service not Running within 30 s throws a timeout, shown below.
+                    controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                     serviceProcess = findHIPprocess();
                 }
                 catch (Exception ex)
@@ -585,8 +588,8 @@ namespace IxvaBex
         }
 
         /// <summary>
-        /// On access denied the relaunch carries the ConfigureMenuItem command. Other exceptions
-        /// are ignored.
+        /// On access denied the relaunch carries the ConfigureMenuItem command. Other exceptions,
+        /// and access denied while elevated, are shown.
         /// </summary>
         internal void HeaderMenuItem_click(object sender, EventArgs e)
         {
@@ -606,6 +609,7 @@ namespace IxvaBex
                         return;
                     }
                 }
+                ShowErrorMessage(ex);
             }
         }
 
@@ -953,6 +957,7 @@ namespace IxvaBex
                         return;
                     }
                 }
+                ShowErrorMessage(ex);
             }
         }
 
@@ -1080,9 +1085,9 @@ namespace IxvaBex
                 MainContext.SoftEnvironmentExit();
         }
         /// <summary>
-        /// hip.exe is taken from the startup path, not from executableDir. Returns true once the
-        /// user agreed and the signatures matched, whether or not the installer ran or finished
-        /// within its 5 s wait.
+        /// hip.exe is taken from the startup path, not from executableDir. Returns true only when
+        /// the user agreed, the signatures matched and the service is registered once the
+        /// installer has finished or its 5 s wait is over.
         /// </summary>
         private bool InstallService()
         {
@@ -1106,7 +1111,7 @@ namespace IxvaBex
                 catch (Exception)
                 {
                 }
-                return true;
+                return CheckIfHIPServiceExists();
 
             }
 

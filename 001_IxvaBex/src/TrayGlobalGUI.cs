@@ -303,9 +303,10 @@ namespace IxvaBex
                 // A caller that cannot take the lock skips this update instead of waiting.
                 if (!Monitor.TryEnter(hipStatusLock))
                     return;
+                ServiceController tnservice = null;
                 try
                 {
-                    ServiceController tnservice = new ServiceController("HIP");
+                    tnservice = new ServiceController("HIP");
                     ThisDeviceDataContext.instance.UpdateServiceStatus(tnservice);
 
                     if (TrayApplicationContext.MainContext.desiredServiceState == DesiredServiceState.Run)
@@ -349,6 +350,7 @@ namespace IxvaBex
                 }
                 finally
                 {
+                    tnservice?.Dispose();
                     Monitor.Exit(hipStatusLock);
                 }
             }

@@ -87,10 +87,10 @@ namespace IxvaBex
             {
 
             }
-            // Waits at most 3 seconds for the prompt task; exceptions from the wait reach the
-            // caller.
+            // Waits at most 3 seconds for the prompt task, without the token just cancelled;
+            // exceptions from the wait reach the caller.
             if (credHarversTask != null && wincredCancelation != null)
-                credHarversTask.Wait(3000, wincredCancelation.Token);
+                credHarversTask.Wait(3000);
         }
 
 

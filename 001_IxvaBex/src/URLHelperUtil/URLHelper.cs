@@ -124,8 +124,8 @@ namespace URLHelperUtil
                         this.uriPrio = (UriPrio)uriPrio;
                     else
                         this.uriPrio = UriPrio.map_uri;
+                    valid = true;
                 }
-                valid = true;
             }
             public string ToString(bool withPrio)
             {

@@ -34,9 +34,9 @@ namespace IxvaBex.Utility
         static string airShellNeededParameters = "-s ";
 
         /// <summary>
-        /// Starts the process and returns without waiting. Redirection needs UseShellExecute false,
-        /// so passing pipes overrides separateConsole, and the shell-execute path is taken only
-        /// when pipes is null.
+        /// Starts the process and returns without waiting. Redirection and a build environment
+        /// need UseShellExecute false, so passing either overrides separateConsole, and the
+        /// shell-execute path is taken only when both are null.
         /// </summary>
         static private Process RunProgramNoWait(string fileName, string arguments, 
             string workingDirectory, 
@@ -57,7 +57,7 @@ namespace IxvaBex.Utility
                 si.RedirectStandardOutput = true;
                 si.CreateNoWindow = true;
             }
-            else if (separateConsole)
+            else if (separateConsole && buildEnv == null)
             {
                 si.UseShellExecute = true;
             }
@@ -65,9 +65,8 @@ namespace IxvaBex.Utility
             {
                 foreach(var pair in buildEnv)
                 {
-                    // Add throws if the key already exists in the inherited environment, so
-                    // buildEnv cannot override a variable the parent process already has.
-                    si.Environment.Add(pair.Key, pair.Value);
+                    // Overrides a variable the parent process already has.
+                    si.Environment[pair.Key] = pair.Value;
                 } 
             }
             proc.StartInfo = si;
@@ -148,15 +147,16 @@ namespace IxvaBex.Utility
             bool separateConsole = false)
         {
             Process proc = RunProgramNoWait(fileName, arguments, workingDirectory, buildEnv, pipes, separateConsole);
-            // Output is read only after exit. A child that fills the redirected stdout or stderr
-            // buffer blocks on write before it can exit, so this suits short output only.
-            proc.WaitForExit();
-            int rv = proc.ExitCode;
+            // Output is read before the wait, so a child that fills the redirected stdout or
+            // stderr buffer is not left blocked on write.
             if (pipes != null)
             {
                 pipes.SetPipes(proc.StandardOutput, proc.StandardError);
                 pipes.Flush();
             }
+            proc.WaitForExit();
+            int rv = proc.ExitCode;
+            proc.Dispose();
             if (rv != 0 && throwOnError)
             {
                 if (workingDirectory == null)
@@ -290,8 +290,7 @@ namespace IxvaBex.Utility
                 {
                     outputStream.Flush();
 
-                    // Blocks until the child closes that stream. Stdout is drained fully before
-                    // stderr is read.
+                    // Blocks until the child closes that stream.
                     String line = inputStream.ReadToEnd();
 
                     StreamWriter writer = new StreamWriter(outputStream);
@@ -299,14 +298,19 @@ namespace IxvaBex.Utility
                     writer.Write(line);
                 }
             }
+            /// <summary>
+            /// Stderr is drained alongside stdout, so a child that fills one while the other is
+            /// read is not left blocked.
+            /// </summary>
             public void Flush()
             {
+                Task flushErr = Task.Run(() => FlushStream(pipeReaderErr, pipeErr));
                 FlushStream(pipeReaderOut, pipeOut);
-                FlushStream(pipeReaderErr, pipeErr);
+                flushErr.Wait();
             }
             /// <summary>
             /// Length and Position require a seekable stream, so this only works while the pipes
-            /// are the memory streams. The bytes are decoded with the system ANSI code page.
+            /// are the memory streams. The bytes are decoded as UTF-8, which the writers use.
             /// </summary>
             void DumpStreamIfNotEmpty(string streamName, Stream pipe)
             {
@@ -315,7 +319,7 @@ namespace IxvaBex.Utility
                     byte[] bytes = new byte[pipe.Length];
                     pipe.Position = 0;
                     pipe.Read(bytes, 0, bytes.Length);
-                    Console.Write("Dump of " + streamName + "'s pipe of " + pipesName + "'s task:" + Environment.NewLine + Encoding.Default.GetString(bytes));
+                    Console.Write("Dump of " + streamName + "'s pipe of " + pipesName + "'s task:" + Environment.NewLine + Encoding.UTF8.GetString(bytes));
                 }
             }
             public void Dump()
@@ -345,29 +349,28 @@ namespace IxvaBex.Utility
         {
             public Process process;
             private Pipes pipes;
+            private Task flushTask;
 
             /// <summary>
-            /// Flushes before and after termination so output written both before and during
-            /// shutdown is kept. A process that ignores CloseMainWindow gets about one second
-            /// before a hard kill.
+            /// The pipes are drained from the start, and the drain is awaited after termination, so
+            /// output written both before and during shutdown is kept. A process that ignores
+            /// CloseMainWindow gets up to one second before a hard kill.
             /// </summary>
             public void Kill(out bool wasStillRunning, out string [] output)
             {
                 wasStillRunning = !process.HasExited;
-                if (pipes != null)
-                    pipes.Flush();
                 if (wasStillRunning)
                 {
                     process.CloseMainWindow();
                     if (!process.HasExited)
                     {
-                        Thread.Sleep(1000);
-                        process.Kill();
+                        if (!process.WaitForExit(1000))
+                            process.Kill();
                     }
                 }
                 if (pipes != null)
                 {
-                    pipes.Flush();
+                    flushTask.Wait();
                     output = pipes.GetOutputLines();
                 }
                 else
@@ -395,6 +398,12 @@ namespace IxvaBex.Utility
                 // separateConsole is true, but when capture is set pipes is non-null, so output is
                 // redirected and no console window is opened.
                 process = RunProgramNoWait(fileName, arguments, workingDirectory, buildEnv, pipes, true);
+                if (pipes != null)
+                {
+                    pipes.SetPipes(process.StandardOutput, process.StandardError);
+                    // Drained while the program runs, so it is not left blocked on a full pipe.
+                    flushTask = Task.Run(() => pipes.Flush());
+                }
             }
         }
         public static RunKillableProgram RunKillableAirShell(string airShellCmdLine, bool capture, bool withPause)
