@@ -26,6 +26,10 @@ namespace IxvaBex.Tests
         {
             Assert.Equal(0, Run("SAVEMAP", dir, "conductor.example", "9000"));
             Assert.Equal(new[] { "map_uri=https://conductor.example:9000" }, File.ReadAllLines(FilePath("mapconfig.static")));
+
+            File.WriteAllText(FilePath("mapconfig.static"), "");
+            Assert.Equal(0, Run("SAVEMAP", dir, "conductor.example", "9000"));
+            Assert.Equal(new[] { "map_uri=https://conductor.example:9000" }, File.ReadAllLines(FilePath("mapconfig.static")));
         }
 
         [Fact]

@@ -147,8 +147,8 @@ namespace URLHelperUtil
                     {
                         this.uriPrio = URLHelper.UriPrio.map_uri;
                     }
+                    valid = true;
                 }
-                valid = true;
             }
 
             public string ToString(bool withPrio)
@@ -345,9 +345,9 @@ namespace URLHelperUtil
                     var current_map_uris = (from msi in mapServerInfos
                                             where msi.uriPrio == UriPrio.map_uri
                                             select msi).ToArray();
-                    // When either side has no map_uri entries, no save happens even though the
-                    // lists differ. Comparison is ordered, so a reordering counts as a change.
-                    if (readIn_map_uris.Length > 0 && current_map_uris.Length > 0)
+                    // When the new list has no map_uri entries, no save happens. Comparison is
+                    // ordered, so a reordering counts as a change.
+                    if (current_map_uris.Length > 0)
                     {
                         weShouldSave = !readIn_map_uris.SequenceEqual(current_map_uris);
                     }

@@ -300,9 +300,9 @@ namespace URLHelperUtil
                         .Where((msi) => msi.uriPrio == UriPrio.map_uri)).ToArray();
                     MapServerInfo[] mapsNew =
                         (mapServerInfos.Where((msi) => msi.uriPrio == UriPrio.map_uri)).ToArray();
-                    // If either side has no map_uri entries, hadChanges stays false and nothing is
+                    // If the new list has no map_uri entries, hadChanges stays false and nothing is
                     // written.
-                    if (mapsOld.Length > 0 && mapsNew.Length > 0)
+                    if (mapsNew.Length > 0)
                     {
                         hadChanges = !mapsOld.SequenceEqual(mapsNew);
                     }
