@@ -42,7 +42,7 @@ namespace IxvaBex.Tests
         {
             // More than a pipe holds, then it waits, and ends 0.3 s after it is asked to close.
             var program = new RunKillableProgram("/bin/sh",
-                "-c \"trap 'sleep 0.3; exit' TERM; yes | head -c 100000; echo done; touch ready; sleep 9 >/dev/null & wait\"", dir);
+                "-c \"trap 'sleep 0.3; exit' TERM; yes | head -c 100000; echo done; touch ready; sleep 9 >/dev/null 2>&1 & wait\"", dir);
             for (int i = 0; i < 250 && !File.Exists(FilePath("ready")); i++)
                 Thread.Sleep(20);
             program.Kill(out bool wasStillRunning, out string[] output);
