@@ -18,13 +18,13 @@ namespace URLHelperUtil
                     // item must then carry its own port or take the default.
                     if (args[2].IndexOf(',') == -1)
                     {
-                        string v1 = args[2];
+                        string address = args[2];
                         if (argc > 3)
                         {
-                            v1 += ":" + args[3];
+                            address += ":" + args[3];
                         }
                         
-                        var server_info = URLHelper.LinesToMapServerInfos(new string[] { v1 });
+                        var server_info = URLHelper.LinesToMapServerInfos(new string[] { address });
                         URLHelper.WriteMapServers(args[1], server_info);
                     } else
                     {
@@ -50,8 +50,8 @@ namespace URLHelperUtil
             }
             // Reached for unknown commands and wrong argument counts, including LOAD_ACODE with
             // its required output file missing.
-            var v2 = args == null ? null : String.Join(";", args);
-            Console.WriteLine($"Got command line: {v2}");
+            var commandLine = args == null ? null : String.Join(";", args);
+            Console.WriteLine($"Got command line: {commandLine}");
             Console.WriteLine("--- Usage: 'URLHelper SAVEMAP [path] [address] [port]' ---");
             Console.WriteLine("--- Usage: 'URLHelper LOAD_ACODE [path]' ---");
             Console.WriteLine("--- Usage: 'URLHelper SAVE_ACODE [path] [code]' ---");

@@ -57,11 +57,11 @@ namespace URLHelperUtil
                     {
                         return;
                     }
-                    int indexUnderscore = uri.IndexOf("=");
-                    if (indexUnderscore != -1)
+                    int indexEquals = uri.IndexOf("=");
+                    if (indexEquals != -1)
                     {
-                        uriPrio = MapStringToUriPrio(uri.Substring(0, indexUnderscore));
-                        uri = uri.Substring(indexUnderscore + 1);
+                        uriPrio = MapStringToUriPrio(uri.Substring(0, indexEquals));
+                        uri = uri.Substring(indexEquals + 1);
                     }
                     else
                     {
