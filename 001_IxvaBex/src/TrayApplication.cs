@@ -67,8 +67,8 @@ namespace IxvaBex
         public bool HandleUri(string uriStr, bool restartedElevated)
         {
             const string currentVersion = "v1";
-            const string service1 = "hipclient";
-            const string service2 = "hipserver";
+            const string clientService = "hipclient";
+            const string serverService = "hipserver";
 
             return Utils.NoTryInDebuggerWithResult(() =>
             {
@@ -84,7 +84,7 @@ namespace IxvaBex
                         version = parts[0];
                         // A dotted authority naming any other service rejects the link outright,
                         // without trying the path form.
-                        if (!service1.Equals(parts[1]) && !service2.Equals(parts[1]))
+                        if (!clientService.Equals(parts[1]) && !serverService.Equals(parts[1]))
                         {
                             return false;
                         }
@@ -239,16 +239,16 @@ namespace IxvaBex
                 // Windows.
                 key.SetValue("URL Protocol", string.Empty, RegistryValueKind.String);
 
-                using (RegistryKey openCmd = key.CreateSubKey("DefaultIcon"))
+                using (RegistryKey iconKey = key.CreateSubKey("DefaultIcon"))
                 {
                     string path = string.Format(@"{0},0", Application.ExecutablePath);
-                    openCmd.SetValue(null, path);
+                    iconKey.SetValue(null, path);
                 }
 
                 //add open command
-                using (RegistryKey openCmd2 = key.CreateSubKey("shell"))
+                using (RegistryKey shellKey = key.CreateSubKey("shell"))
                 {
-                    using (RegistryKey open = openCmd2.CreateSubKey("open"))
+                    using (RegistryKey open = shellKey.CreateSubKey("open"))
                     {
                         using (RegistryKey openCmd = open.CreateSubKey("command"))
                         {
