@@ -364,15 +364,15 @@ namespace IxvaBex
         /// false. The binary's signature and chain must be trusted by Windows, and its signer must
         /// have the tray's subject and issuer.
         /// </summary>
-        protected bool CheckBinaryeSignature(string bin_str)
+        protected bool CheckBinarySignature(string binPath)
         {
             try
             {
-                string tray_str = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
-                X509Certificate xbin_str = X509Certificate.CreateFromSignedFile(bin_str);
-                X509Certificate xtray_str = X509Certificate.CreateFromSignedFile(tray_str);
-                return WinAPIInterface.IsSignatureTrusted(bin_str)
-                    && xbin_str.Subject == xtray_str.Subject && xbin_str.Issuer == xtray_str.Issuer;
+                string trayPath = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
+                X509Certificate binCertificate = X509Certificate.CreateFromSignedFile(binPath);
+                X509Certificate trayCertificate = X509Certificate.CreateFromSignedFile(trayPath);
+                return WinAPIInterface.IsSignatureTrusted(binPath)
+                    && binCertificate.Subject == trayCertificate.Subject && binCertificate.Issuer == trayCertificate.Issuer;
             }
             catch (Exception e)
             {
@@ -1095,7 +1095,7 @@ namespace IxvaBex
 
             if (System.Windows.Forms.MessageBox.Show(ResourceMan.StringWithName("ServiceNotInstalled"), FullName, System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Warning) == System.Windows.Forms.DialogResult.Yes)
             {
-                if (!CheckBinaryeSignature(fileName))
+                if (!CheckBinarySignature(fileName))
                 {
                     System.Windows.Forms.MessageBox.Show(string.Format(ResourceMan.StringWithName("InstallSignatureFail"), fileName), FullName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
                     return false;
