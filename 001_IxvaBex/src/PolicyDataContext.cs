@@ -151,7 +151,7 @@ namespace IxvaBex {
 
             // The list is copied with ToList before the loop so that removing from m_devices does
             // not change the sequence being enumerated.
-            List<DeviceDataContext> deviceList = m_devices.Where(d => (object)d.ManagingHIPService == (object)pdc).ToList();
+            List<DeviceDataContext> deviceList = m_devices.Where(d => d.ManagingHIPService == pdc).ToList();
             foreach (DeviceDataContext dev in deviceList) {
                 // The device's whole Policies list is cleared, not just this policy, because the
                 // peer that manages it is gone.

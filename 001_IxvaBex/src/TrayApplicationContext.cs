@@ -142,10 +142,10 @@ namespace IxvaBex
             elevatable_commands.Add(ElevatableCommands.CloseTunnelMenuItem.ToString(), new EventHandler(CloseTunnelMenuItem_click));
             elevatable_commands.Add(ElevatableCommands.StartMenuItem.ToString(), new EventHandler(this.StartMenuItem_click));
             elevatable_commands.Add(ElevatableCommands.StopMenuItem.ToString(), new EventHandler(this.StopMenuItem_click));
-            elevatable_commands.Add(ElevatableCommands.UAuthLogout.ToString(), (EventHandler)((a, d) => { this.UAuthLogout(); MainConsole.instance.Show(); }));
-            elevatable_commands.Add(ElevatableCommands.Firewall_On.ToString(), (EventHandler)((a, d) => { this.SetFirewallMode(true); }));
-            elevatable_commands.Add(ElevatableCommands.Firewall_Off.ToString(), (EventHandler)((a, d) => { this.SetFirewallMode(false); }));
-            elevatable_commands.Add(ElevatableCommands.RestartService.ToString(), (EventHandler)((a, d) => { this.RestartHIPIfNeeded(false); }));
+            elevatable_commands.Add(ElevatableCommands.UAuthLogout.ToString(), (a, d) => { this.UAuthLogout(); MainConsole.instance.Show(); });
+            elevatable_commands.Add(ElevatableCommands.Firewall_On.ToString(), (a, d) => { this.SetFirewallMode(true); });
+            elevatable_commands.Add(ElevatableCommands.Firewall_Off.ToString(), (a, d) => { this.SetFirewallMode(false); });
+            elevatable_commands.Add(ElevatableCommands.RestartService.ToString(), (a, d) => { this.RestartHIPIfNeeded(false); });
             fullName = ResourceMan.StringWithName("AppName") + " " + ResourceMan.StringWithName("TrayName");
 
             TrayGlobalGUI.Init();
@@ -915,7 +915,6 @@ namespace IxvaBex
             startProcess.StartInfo.FileName = fileLocation;
             startProcess.StartInfo.WorkingDirectory = executableDir;
             startProcess.EnableRaisingEvents = true;
-            startProcess.StartInfo.CreateNoWindow = true;
             startProcess.StartInfo.CreateNoWindow = false;
             startProcess.StartInfo.Verb = "runas";
             startProcess.StartInfo.Arguments += command;
