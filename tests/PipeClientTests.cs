@@ -103,7 +103,7 @@ namespace IxvaBex.Tests
             var info = (RunningServiceInfo)FormatterServices.GetUninitializedObject(typeof(RunningServiceInfo));
             info.ResetProfile();
             // App.xaml's provider list, which needs WPF to load.
-            typeof(RunningServiceInfo).GetField("m_buildInKnownAuthProvider", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(info,
+            typeof(RunningServiceInfo).GetField("m_builtInKnownAuthProviders", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(info,
                 new List<UAuthProvider> { new UAuthProvider { Type = KnownAuthProviderType.userpass }, new UAuthProvider { Type = KnownAuthProviderType.openid_connect } });
             var request = Assert.IsType<ServiceRequestItem>(Assert.Single(
                 ReadAll("{'type':'request','kind':'provisioning','additionalData':{'providers':'[\"openid_connect\",\"userpass\"]'}}")));

@@ -47,7 +47,7 @@ namespace IxvaBex
         }
 
         protected List<KnownAuthProviderType> m_allowedProviders = new List<KnownAuthProviderType>();
-        private readonly List<UAuthProvider> m_buildInKnownAuthProvider = new List<UAuthProvider>();        
+        private readonly List<UAuthProvider> m_builtInKnownAuthProviders = new List<UAuthProvider>();        
         protected Dictionary<HIPServiceRequestKind, object> m_errors = new Dictionary<HIPServiceRequestKind, object>();
         protected ObservableDictionary<HIPServiceRequestKind, ServiceRequestItem> m_requests = new ObservableDictionary<HIPServiceRequestKind, ServiceRequestItem>();
         protected HIPStatus m_status = HIPStatus.None;
@@ -80,8 +80,7 @@ namespace IxvaBex
             {
                 // If the resource is missing or is not a UAuthProvider array, the list stays empty
                 // and AllowedProviders then returns nothing.
-                var rl = (UAuthProvider[])App.Current.FindResource("UAuthProviderList");
-                m_buildInKnownAuthProvider = rl.ToList();                
+                m_builtInKnownAuthProviders = ((UAuthProvider[])App.Current.FindResource("UAuthProviderList")).ToList();
             }
             catch (Exception e)
             {
@@ -118,10 +117,10 @@ namespace IxvaBex
                 lock (m_allowedProviders)
                 {
                     // Filter the known providers by the allowed ones, and sort them based on the order given by the server
-                    IEnumerable<UAuthProvider> res = new List<UAuthProvider>(m_buildInKnownAuthProvider);
+                    IEnumerable<UAuthProvider> res = new List<UAuthProvider>(m_builtInKnownAuthProviders);
 
                     string allowedProvList = String.Join(",", m_allowedProviders);
-                    string knwonProvList = String.Join(",", res);
+                    string knownProvList = String.Join(",", res);
 
                     // The result follows the allowed list's order, the server's, not the resource
                     // order. Providers the server allows but the resource lacks are dropped.
@@ -131,7 +130,7 @@ namespace IxvaBex
                     var rc = new ObservableCollection<UAuthProvider>(res);
 
                     // Mark as default the first in the list: known and allowed by the server and sent in the correct order given by it
-                    foreach (var provider in m_buildInKnownAuthProvider)
+                    foreach (var provider in m_builtInKnownAuthProviders)
                         provider.IsDefault = false;
                     if(rc.Count() > 0)
                     {
@@ -142,7 +141,7 @@ namespace IxvaBex
 
                     //Update the logfile
                     string returnProvList = String.Join(",", rc);
-                    TORVOTIADebug.Debug("Getting the AllowedProviders: known=" + knwonProvList + 
+                    TORVOTIADebug.Debug("Getting the AllowedProviders: known=" + knownProvList + 
                         " - allowed=" + allowedProvList + 
                         " - result=" + returnProvList);                    
 
@@ -180,8 +179,7 @@ namespace IxvaBex
                 // The "providers" entry must hold a JSON array of provider types. Any other entry
                 // whose key matches an allowed type name and is not empty is stored, trimmed, as
                 // that provider's info.
-                var pp = JsonConvert.DeserializeObject<List<KnownAuthProviderType>>(request.additionalData["providers"]);
-                newAllowedProviders = pp.Distinct().ToList();
+                newAllowedProviders = JsonConvert.DeserializeObject<List<KnownAuthProviderType>>(request.additionalData["providers"]).Distinct().ToList();
                 foreach (var providerType in newAllowedProviders)
                 {
                     var key = providerType.ToString();
