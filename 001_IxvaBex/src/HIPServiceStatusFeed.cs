@@ -55,10 +55,10 @@ namespace IxvaBex
                 bool isParsed = Enum.TryParse<HIPServiceStatus>(this.status, true, out hsStatus);
                 // The integer is cast straight to the enum, so a number with no named member still
                 // becomes a value without error.
-                HIPServiceState testState = (HIPServiceState)this.state;
+                HIPServiceState hsState = (HIPServiceState)this.state;
 
                 if (isParsed) {
-                    HIPStatus actualStatus = HIPStatusConverter.statusFromServiceStatus(hsStatus, testState);
+                    HIPStatus actualStatus = HIPStatusConverter.statusFromServiceStatus(hsStatus, hsState);
                     ConductorDataContext.instance.SetOnlineFromHipStatus(actualStatus);
                     pipe.runningServiceInfo.SetStatus(actualStatus);
                 } else {

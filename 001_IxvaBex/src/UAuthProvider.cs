@@ -73,7 +73,7 @@ namespace IxvaBex
 
         static volatile System.Threading.CancellationTokenSource wincredCancelation;
         internal static System.DateTime lastApplyTime { get; set; } = DateTime.Now;
-        static System.Threading.Tasks.Task credHarversTask;
+        static System.Threading.Tasks.Task credHarvestTask;
         internal static void TryToCloseWincredWindow()
         {
             try
@@ -89,8 +89,8 @@ namespace IxvaBex
             }
             // Waits at most 3 seconds for the prompt task, without the token just cancelled;
             // exceptions from the wait reach the caller.
-            if (credHarversTask != null && wincredCancelation != null)
-                credHarversTask.Wait(3000);
+            if (credHarvestTask != null && wincredCancelation != null)
+                credHarvestTask.Wait(3000);
         }
 
 
@@ -100,7 +100,7 @@ namespace IxvaBex
             TrayGlobalGUI.instance.dispatcher.Invoke(new Action(() =>
             {
                 AuthSelectorWindow.instance.Hide();
-                if (credHarversTask != null && !credHarversTask.IsCompleted)
+                if (credHarvestTask != null && !credHarvestTask.IsCompleted)
                 {
                     try
                     {
@@ -131,7 +131,7 @@ namespace IxvaBex
             
             // The prompt runs on the thread pool so the caller is not blocked; the task is kept so
             // TryToCloseWincredWindow can wait on it.
-            await (credHarversTask = Task.Run(() =>
+            await (credHarvestTask = Task.Run(() =>
             {                
                 
                 try
