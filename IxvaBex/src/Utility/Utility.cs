@@ -82,7 +82,7 @@ namespace IxvaBex.Utility
             Task task;
 
             /// <summary>
-            /// Never set in the shown code, so it stays false and tasks run in parallel; when true,
+            /// Nothing sets it, so it stays false and tasks run in parallel; when true,
             /// each task finishes before the next starts.
             /// </summary>
             static volatile bool serializeTask;
