@@ -588,8 +588,8 @@ namespace IxvaBex
         }
 
         /// <summary>
-        /// On access denied the relaunch carries the ConfigureMenuItem command. Other exceptions,
-        /// and access denied while elevated, are shown.
+        /// On access denied an elevated relaunch carrying the ConfigureMenuItem command is tried.
+        /// The error is shown unless that relaunch has ended this instance.
         /// </summary>
         internal void HeaderMenuItem_click(object sender, EventArgs e)
         {
@@ -602,13 +602,7 @@ namespace IxvaBex
             catch (Exception ex)
             {
                 if (ex.isAccessDenied())
-                {
-                    if (!WillingToRestartAsAdminIfNeeded(ElevatableCommands.ConfigureMenuItem.ToString()))
-                    {
-                        ShowErrorMessage(ex);
-                        return;
-                    }
-                }
+                    WillingToRestartAsAdminIfNeeded(ElevatableCommands.ConfigureMenuItem.ToString());
                 ShowErrorMessage(ex);
             }
         }
@@ -949,13 +943,7 @@ namespace IxvaBex
             catch (Exception ex)
             {
                 if (ex.isAccessDenied())
-                {
-                    if (!WillingToRestartAsAdminIfNeeded(ElevatableCommands.ConfigureMenuItem.ToString()))
-                    {
-                        ShowErrorMessage(ex);
-                        return;
-                    }
-                }
+                    WillingToRestartAsAdminIfNeeded(ElevatableCommands.ConfigureMenuItem.ToString());
                 ShowErrorMessage(ex);
             }
         }
