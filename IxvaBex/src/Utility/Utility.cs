@@ -36,7 +36,8 @@ namespace IxvaBex.Utility
         /// <summary>
         /// Starts the process and returns without waiting. Redirection and a build environment
         /// need UseShellExecute false, so passing either overrides separateConsole, and the
-        /// shell-execute path is taken only when both are null.
+        /// shell-execute path is taken only when both are null. Given pipes get the process's output
+        /// streams.
         /// </summary>
         static private Process RunProgramNoWait(string fileName, string arguments, 
             string workingDirectory, 
@@ -71,6 +72,8 @@ namespace IxvaBex.Utility
             }
             proc.StartInfo = si;
             proc.Start();
+            if (pipes != null)
+                pipes.SetPipes(proc.StandardOutput, proc.StandardError);
             return proc;
         }
         public class TaskAndPipes
@@ -150,10 +153,7 @@ namespace IxvaBex.Utility
             // Output is read before the wait, so a child that fills the redirected stdout or
             // stderr buffer is not left blocked on write.
             if (pipes != null)
-            {
-                pipes.SetPipes(proc.StandardOutput, proc.StandardError);
                 pipes.Flush();
-            }
             proc.WaitForExit();
             int rv = proc.ExitCode;
             proc.Dispose();
@@ -398,12 +398,9 @@ namespace IxvaBex.Utility
                 // separateConsole is true, but when capture is set pipes is non-null, so output is
                 // redirected and no console window is opened.
                 process = RunProgramNoWait(fileName, arguments, workingDirectory, buildEnv, pipes, true);
+                // Drained while the program runs, so it is not left blocked on a full pipe.
                 if (pipes != null)
-                {
-                    pipes.SetPipes(process.StandardOutput, process.StandardError);
-                    // Drained while the program runs, so it is not left blocked on a full pipe.
                     flushTask = Task.Run(() => pipes.Flush());
-                }
             }
         }
         public static RunKillableProgram RunKillableAirShell(string airShellCmdLine, bool capture, bool withPause)
